@@ -1703,6 +1703,8 @@ namespace ProteomeDiscoverer.MSAmanda
             AddNonTerminalModification(myModifs, DynMod_8, false, false, false, allreadyFixed);
             AddNonTerminalModification(myModifs, DynMod_9, false, false, false, allreadyFixed);
             AddNonTerminalModification(myModifs, DynMod_10, false, false, false, allreadyFixed);
+            foreach (var dynMod in new[] { DynMod_11, DynMod_12, DynMod_13, DynMod_14, DynMod_15, DynMod_16, DynMod_17, DynMod_18, DynMod_19, DynMod_20 })
+                AddNonTerminalModification(myModifs, dynMod, false, false, false, allreadyFixed);
 
             // Dynamic terminal modifications are skipped when a static modification holds the same
             // terminus. Protein N-terminal ones are also skipped when a static protein N-terminal

@@ -142,6 +142,7 @@ namespace ProteomeDiscoverer.MSAmanda.Tests
 
         [Theory]
         [InlineData("DynMod_1")]
+        [InlineData("DynMod_15")]
         public void DynamicModificationIsReportedAndStaticOneIsNot(string slot)
         {
             var host = Run(new[] { 106 }, "StatMod_1 = Carbamidomethyl / +57.021464 Da (C)", slot + " = Oxidation / +15.994915 Da (M)");
