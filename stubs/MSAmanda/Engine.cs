@@ -7,7 +7,8 @@
 // Taken and not used, as they only tune speed or memory or pick how charges are found: the temp and
 // scratch folders, the share of cores, the database size, deisotoping (MS2 and MS1), the intensity
 // rank threshold for deisotoping, the charge-determination algorithm, and the isHCD, removeIons2ndSearch
-// and last flags. The neutral losses of modifications are not searched either.
+// and last flags. The immonium ions of the "Imm" ion option and the neutral losses of modifications
+// are not searched either.
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -43,7 +43,7 @@ namespace Thermo.Magellan.BL.Data
         {
             int parsed = int.Parse(value, CultureInfo.InvariantCulture);
             if (parsed < MinValue || parsed > MaxValue)
-                throw new ArgumentOutOfRangeException(Name, parsed, $"{Name} must lie between {MinValue} and {MaxValue}.");
+                throw new ArgumentOutOfRangeException(Name, $"{Name} = {value} does not lie between {MinValue} and {MaxValue}.");
             Value = parsed;
         }
     }
@@ -83,7 +83,7 @@ namespace Thermo.Magellan.BL.Data
         {
             double parsed = double.Parse(value, CultureInfo.InvariantCulture);
             if (parsed < MinValue || parsed > MaxValue)
-                throw new ArgumentOutOfRangeException(Name, parsed, $"{Name} must lie between {Text(MinValue)} and {Text(MaxValue)}.");
+                throw new ArgumentOutOfRangeException(Name, $"{Name} = {value} does not lie between {Text(MinValue)} and {Text(MaxValue)}.");
             Value = parsed;
         }
     }
