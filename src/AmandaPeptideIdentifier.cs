@@ -787,8 +787,7 @@ namespace ProteomeDiscoverer.MSAmanda
             // node whose display name is "Spectrum Selector".
             if (this.myMSAmandaEngine == null)
             {
-                var spectrumSelectorNode = base.ProcessingServices.WorkflowRepository.GetWorkflow().WorkflowTree.ProcessingNodes.Where(t => t.DisplayName == "Spectrum Selector").First();
-                this.spectrumSelectorNode = spectrumSelectorNode;
+                this.spectrumSelectorNode = base.ProcessingServices.WorkflowRepository.GetWorkflow().WorkflowTree.ProcessingNodes.Where(t => t.DisplayName == "Spectrum Selector").First();
                 this.InitializeMSAmandaEngine();
             }
 
@@ -981,22 +980,20 @@ namespace ProteomeDiscoverer.MSAmanda
             this.GetStartEndChargesSS(out chargeStart, out chargeEnd);
             bool isHCD = false;
             bool removeIons2Ndsearch = false;
-            bool performSecondSearch = PerformSecondSearch.Value;
 
             // Charge determination is passed as 0 for "Amanda Determined" and as 1 for any other
             // value.
-            var myMSAmandaEngine = new MSAmandaEngine(engineTempDir, scratchDir, GetRatio(this.PercentageOfCoresUsed.Value), DatabaseSize.Value, fastaToSearch, currentInstrumentSetting, enzyme, UseDecoyDatabase.Value,
+            this.myMSAmandaEngine = new MSAmandaEngine(engineTempDir, scratchDir, GetRatio(this.PercentageOfCoresUsed.Value), DatabaseSize.Value, fastaToSearch, currentInstrumentSetting, enzyme, UseDecoyDatabase.Value,
                 ToleranceHelper.ToTolerance(this.MS1Tolerance), ToleranceHelper.ToTolerance(this.MS2Tolerance),
                 modificationList, MissedCleavages.Value, MaxRank.Value, PerformDeisotoping.Value, MaxNoModifs.Value,
-                MaxNoDynModifs.Value, MaxNumberModSites.Value, MaxNumberNeutralLoss.Value, MaxNumberNeutralLossModifications.Value, MinimumPepLength.Value, isHCD, performSecondSearch,
+                MaxNoDynModifs.Value, MaxNumberModSites.Value, MaxNumberNeutralLoss.Value, MaxNumberNeutralLossModifications.Value, MinimumPepLength.Value, isHCD, PerformSecondSearch.Value,
                 MaxMultiplePrec.Value, KeepY1Ion.Value, RemoveWaterLosses.Value, RemoveAmmoniaLosses.Value, ExcludeFirstPrecursor.Value, DeisotopeMS1Peaks.Value, IntensityRankThreshold.Value,
                 AmandaScoreThresholdPeakRemoval.Value, AmandaScoreThresholdSecondSearch.Value, chargeStart, chargeEnd, (ChargeDeterminationAlgo)(ChargeDeterminationPrecursorPeaks.Value == AMANDA_DETERMINED ? 0 : 1),
                 removeIons2Ndsearch, true);
 
             // Engine messages are routed either to the debug log or to the processing messages;
             // see amandaSearch_MessageNotificationEvent.
-            myMSAmandaEngine.MessageNotificationEvent += this.amandaSearch_MessageNotificationEvent;
-            this.myMSAmandaEngine = myMSAmandaEngine;
+            this.myMSAmandaEngine.MessageNotificationEvent += this.amandaSearch_MessageNotificationEvent;
         }
 
         private void PerformSearch()
