@@ -799,9 +799,9 @@ namespace ProteomeDiscoverer.MSAmanda
                 try
                 {
                     // for logging, if something is not found into version labels
-                    System.Reflection.Assembly assembly1 = System.Reflection.Assembly.LoadFrom(@"ProteomeDiscoverer.MSAmanda.dll");
-                    System.Version v1 = assembly1.GetName().Version;
-                    msg += " version " + v1;
+                    System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(@"ProteomeDiscoverer.MSAmanda.dll");
+                    System.Version version = assembly.GetName().Version;
+                    msg += " version " + version;
                 }
                 catch (Exception)
                 {
@@ -810,9 +810,9 @@ namespace ProteomeDiscoverer.MSAmanda
                 try
                 {
                     // for logging, if something is not found into version labels
-                    System.Reflection.Assembly assembly1 = System.Reflection.Assembly.LoadFrom(@"MIVEVEX.MSAmanda.Core.dll");
-                    System.Version v1 = assembly1.GetName().Version;
-                    msg += ", Engine version " + v1;
+                    System.Reflection.Assembly assembly = System.Reflection.Assembly.LoadFrom(@"MIVEVEX.MSAmanda.Core.dll");
+                    System.Version version = assembly.GetName().Version;
+                    msg += ", Engine version " + version;
                 }
                 catch (Exception)
                 {
