@@ -49,7 +49,7 @@ namespace ProteomeDiscoverer.MSAmanda
         /// Spectra waiting for the next package, keyed by spectrum ID. The results are mapped back
         /// to PD spectra through these keys until the package is cleared.
         /// </summary>
-        private Dictionary<int, MassSpectrum> myCollection { get; set; }
+        private Dictionary<int, MassSpectrum> spectraToSearch { get; set; }
         private ArrayList m_observerList = new ArrayList();
         /// <summary>
         /// -1 means no batch has been received yet; after the first batch it holds the package
@@ -601,7 +601,7 @@ namespace ProteomeDiscoverer.MSAmanda
         {
             try
             {
-                this.myCollection = new Dictionary<int, MassSpectrum>();
+                this.spectraToSearch = new Dictionary<int, MassSpectrum>();
             }
             catch(Exception)
             { }
@@ -780,7 +780,7 @@ namespace ProteomeDiscoverer.MSAmanda
         public void OnSpectraSent(object sender, MassSpectrumCollection spectraSent)
         {
             // Counts every received spectrum, including IDs that overwrite an earlier entry in
-            // myCollection.
+            // spectraToSearch.
             m_numberOfSearchedSpectra += spectraSent.Count;
 
             // The engine is built lazily on the first batch. First() throws if the workflow has no
@@ -793,7 +793,7 @@ namespace ProteomeDiscoverer.MSAmanda
 
             // Runs only for the first batch, while maxNumberSpectra still holds the -1 sentinel.
             // After this it holds the package size, so the version message is sent once.
-            if (myCollection.Count == 0 && maxNumberSpectra == -1)
+            if (spectraToSearch.Count == 0 && maxNumberSpectra == -1)
             {
                 string msg = "Starting MS Amanda search";
                 try
@@ -825,10 +825,10 @@ namespace ProteomeDiscoverer.MSAmanda
             {
                 // The indexer is used so that a spectrum ID sent again replaces the stored
                 // spectrum instead of throwing.
-                myCollection[spectrum.Header.SpectrumID] = spectrum;
+                spectraToSearch[spectrum.Header.SpectrumID] = spectrum;
             }
             // if the collection has more than maxNumberSpectra spectra, start to search
-            if (this.myCollection.Count >= this.maxNumberSpectra)
+            if (this.spectraToSearch.Count >= this.maxNumberSpectra)
             {
                 this.PerformSearch();
             }
@@ -998,10 +998,10 @@ namespace ProteomeDiscoverer.MSAmanda
 
         private void PerformSearch()
         {
-            if (myCollection.Count > 0)
+            if (spectraToSearch.Count > 0)
             {
-                List<Spectrum> AmandaSpectrumCollection = GetSpectraFromMassSpectrumCollection(this.myCollection);
-                // Results are keyed by spectrum ID, the same keys as myCollection.
+                List<Spectrum> AmandaSpectrumCollection = GetSpectraFromMassSpectrumCollection(this.spectraToSearch);
+                // Results are keyed by spectrum ID, the same keys as spectraToSearch.
                 Dictionary<int, global::MSAmanda.Core.SpectrumMatchesCollection> allResults = myMSAmandaEngine.PerformSearch(AmandaSpectrumCollection);
 
                 Dictionary<int, Dictionary<double, int>> pdCleanedSpectraSS = null;
@@ -1023,7 +1023,7 @@ namespace ProteomeDiscoverer.MSAmanda
 
                 // Cleared only after both the target and the decoy pass, because AddScores and
                 // CreateAndPersistCleanedSpectraSS both look spectra up in it by ID.
-                myCollection.Clear();
+                spectraToSearch.Clear();
             }
         }
 
@@ -1298,7 +1298,7 @@ namespace ProteomeDiscoverer.MSAmanda
                 if (mySpectrumMatch.resultsSecondSearchTarget.Any() || mySpectrumMatch.resultsSecondSearchDecoy.Any())
                 {
                     // take the spectrum from PD, clone it and modify the cloned spectrum
-                    MassSpectrum pdSpectrum = myCollection[mySpectrumMatch.spectrum.SpectrumId];
+                    MassSpectrum pdSpectrum = spectraToSearch[mySpectrumMatch.spectrum.SpectrumId];
                     MassSpectrum pdCloneSpectrum = this.ProcessingServices.SpectrumProcessingService.CloneSpectrum(this, pdSpectrum);
                     // use the new spectrum as input for the second search, e.g., accepted peaks of the first search
                     // remove all peaks from the cloned spectrum that are not in the second cleaned spectrum
@@ -1499,9 +1499,9 @@ namespace ProteomeDiscoverer.MSAmanda
                     idValuePairsForSearchSpace.Add(myPeptide.PeptideID, precResults.numberOfPeptideCandidates);
                     idValuePairsForIntensityRank.Add(myPeptide.PeptideID, peptide.Precursor.Rank);
                     idValuePairsForSearchEngineRank.Add(myPeptide.PeptideID, peptide.MSAmandaRank);
-                    // Reads the original spectrum from myCollection. This must run before
+                    // Reads the original spectrum from spectraToSearch. This must run before
                     // PerformSearch clears the collection after persisting.
-                    var peakIdx = myCollection[spectrumID].Precursor.IsotopeClusterPeakCentroids.FindClosestPeakIndex(peptide.Precursor.MOverZ);
+                    var peakIdx = spectraToSearch[spectrumID].Precursor.IsotopeClusterPeakCentroids.FindClosestPeakIndex(peptide.Precursor.MOverZ);
                     idValuePairsForPeakIndex.Add(myPeptide.PeptideID, peakIdx);
                     idValuePairsForPPMError.Add(myPeptide.PeptideID, peptide.AvgMassDiffPPM);
                 }
